@@ -17,6 +17,15 @@ namespace CM_2408C2R_CS
         private readonly IPAddress localAddr = IPAddress.Parse("192.168.0.9");
         private Socket mainSocket;
 
+        public TcpServer()
+        {
+        }
+
+        public TcpServer(IPAddress address)
+        {
+            localAddr = address;
+        }
+
         public void OpenServer()
         {
             IPEndPoint ipEndPoint = new IPEndPoint(localAddr, port);
