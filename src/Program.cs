@@ -14,7 +14,20 @@ namespace CM_2408C2R_CS
             while ((line = Console.ReadLine()) != null && line != "quit")
             {
                 if (line.StartsWith("id "))
-                    server.CurrentID = int.Parse(line.Substring(3));
+                {
+                    try
+                    {
+                        server.CurrentID = int.Parse(line.Substring(3));
+                    }
+                    catch (FormatException e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
+                    catch (OverflowException e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
+                }
                 else if (line == "list")
                 {
                     for (int i = 0; i < server.workerSocket.Count; i++)

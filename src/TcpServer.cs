@@ -87,11 +87,14 @@ namespace CM_2408C2R_CS
                 Socket clientSocket = mainSocket.EndAccept(asyn);
                 Console.WriteLine("Connected:{0}", clientSocket.RemoteEndPoint.ToString());
                 EndPoint clientEP = clientSocket.RemoteEndPoint;
-                bEmpty = FindEmptyChannel();
+                bEmpty = FindEmptyChannel(out int channel);
                 if (!bEmpty)
+                {
+                    clientSocket.Close();
                     throw new NoSocketAvailableException();
+                }
                 //add new connection to main socket array.
-                workerSocket.Add(clientSocket);
+                workerSocket.Insert(channel, clientSocket);
                 clientSocket = null;
 
             }
@@ -170,8 +173,15 @@ namespace CM_2408C2R_CS
         {
             Socket socket = (Socket)asyn.AsyncState;
             Console.WriteLine("Disconnected");
-            socket.EndDisconnect(asyn);
-            socket.Close();
+            try
+            {
+                socket.EndDisconnect(asyn);
+            }
+            catch (SocketException e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            finally { socket.Close(); }
         }
         //接收資料的最後一個動作。註：等待回傳。
         private void WaitForData(Socket socket)
@@ -216,10 +226,11 @@ namespace CM_2408C2R_CS
             }
         }
 
-        private bool FindEmptyChannel()
+        private bool FindEmptyChannel(out int channel)
         {
             for(int i = 0; i < MAX_CLIENTS; i++)
             {
+                channel = i;
                 if (i == workerSocket.Count)
                 {
                     return true;
@@ -230,6 +241,7 @@ namespace CM_2408C2R_CS
                     return true;
                 }
             }
+            channel = -1;
             return false;
         }
 

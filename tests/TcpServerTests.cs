@@ -55,6 +55,26 @@ namespace CM_2408C2R_CS
         }
 
         [Fact]
+        public void NewDeviceTakesTheChannelOfALostOneAndOthersKeepTheirs()
+        {
+            TcpServer server = new TcpServer(IPAddress.Parse("127.0.0.5"));
+            server.OpenServer();
+            using TcpClient lost = Connect("127.0.0.5");
+            WaitUntil(() => server.workerSocket.Count == 1);
+            using TcpClient kept = Connect("127.0.0.5");
+            WaitUntil(() => server.workerSocket.Count == 2);
+            lost.LingerState = new LingerOption(true, 0);
+            lost.Close();
+            server.SendToClient(0, Encoding.UTF8.GetBytes("x"));
+            WaitUntil(() => !server.workerSocket[0].Connected);
+            using TcpClient next = Connect("127.0.0.5");
+            WaitUntil(() => server.workerSocket[0].Connected);
+            server.SendToClient(1, Encoding.UTF8.GetBytes("go"));
+            Assert.Equal("go", Read(kept));
+            server.CloseServer();
+        }
+
+        [Fact]
         public void TwentyFirstDeviceIsNotAdded()
         {
             TcpServer server = new TcpServer(IPAddress.Parse("127.0.0.3"));
@@ -65,6 +85,7 @@ namespace CM_2408C2R_CS
             WaitUntil(() => server.workerSocket.Count == 20);
             Thread.Sleep(300);
             Assert.Equal(20, server.workerSocket.Count);
+            Assert.Equal("", Read(devices[20]));
             server.CloseServer();
             devices.ForEach(d => d.Dispose());
         }
@@ -118,6 +139,8 @@ namespace CM_2408C2R_CS
                 WaitUntil(() => printed("no, status:Fail, length:3"));
                 Assert.Equal(0, first.Available);
 
+                program.StandardInput.WriteLine("id x");
+                WaitUntil(() => printed("The input string 'x' was not in a correct format."));
                 program.StandardInput.WriteLine("id 5");
                 program.StandardInput.WriteLine("lost");
                 WaitUntil(() => printed("(Parameter 'index')"));
