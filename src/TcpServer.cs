@@ -189,9 +189,9 @@ namespace CM_2408C2R_CS
             try
             {
                 AsyncCallback WaitForDataCallback = new AsyncCallback(OnDataReceived);
-                SocketPacket sockePk = new SocketPacket();
-                sockePk.m_currentSocket = socket;
-                socket.BeginReceive(sockePk.dataBuffer, 0, sockePk.dataBuffer.Length, SocketFlags.None, WaitForDataCallback, sockePk);
+                SocketPacket socketPacket = new SocketPacket();
+                socketPacket.m_currentSocket = socket;
+                socket.BeginReceive(socketPacket.dataBuffer, 0, socketPacket.dataBuffer.Length, SocketFlags.None, WaitForDataCallback, socketPacket);
             }
             catch (SocketException se)
             {
@@ -203,14 +203,14 @@ namespace CM_2408C2R_CS
         {
             try
             {
-                SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
+                SocketPacket socketPacket = (SocketPacket)asyn.AsyncState;
                 string Message = "";
                 string STS = "Success";
                 int iRx = 0;
-                iRx = theSockId.m_currentSocket.EndReceive(asyn);
+                iRx = socketPacket.m_currentSocket.EndReceive(asyn);
                 if (iRx <= 0)
                     return;
-                byte[] message = theSockId.dataBuffer;
+                byte[] message = socketPacket.dataBuffer;
                 byte status = message[iRx > 0 ? iRx - 1 : message.Length - 1];
                 Message = Encoding.UTF8.GetString(message,0, iRx - 1);
                 if (status == 128) STS = "Fail";
