@@ -81,14 +81,11 @@ namespace CM_2408C2R_CS
         {
             try
             {
-                bool bEmpty = false;
                 if (mainSocket == null || !IsOpen)
                     return;
                 Socket clientSocket = mainSocket.EndAccept(asyn);
                 Console.WriteLine("Connected:{0}", clientSocket.RemoteEndPoint.ToString());
-                EndPoint clientEP = clientSocket.RemoteEndPoint;
-                bEmpty = FindEmptyChannel(out int channel);
-                if (!bEmpty)
+                if (!FindEmptyChannel(out int channel))
                 {
                     clientSocket.Close();
                     throw new NoSocketAvailableException();
@@ -206,12 +203,11 @@ namespace CM_2408C2R_CS
                 SocketPacket socketPacket = (SocketPacket)asyn.AsyncState;
                 string Message = "";
                 string STS = "Success";
-                int iRx = 0;
-                iRx = socketPacket.m_currentSocket.EndReceive(asyn);
+                int iRx = socketPacket.m_currentSocket.EndReceive(asyn);
                 if (iRx <= 0)
                     return;
                 byte[] message = socketPacket.dataBuffer;
-                byte status = message[iRx > 0 ? iRx - 1 : message.Length - 1];
+                byte status = message[iRx - 1];
                 Message = Encoding.UTF8.GetString(message,0, iRx - 1);
                 if (status == 128) STS = "Fail";
                 Console.WriteLine("{0}, status:{1}, length:{2}",Message, STS, iRx);
@@ -247,7 +243,7 @@ namespace CM_2408C2R_CS
 
         public class SocketPacket
         {
-            public System.Net.Sockets.Socket m_currentSocket;
+            public Socket m_currentSocket;
             public byte[] dataBuffer = new byte[1500];
         }
 
